@@ -281,10 +281,11 @@ namespace Microsoft.Ixronor.Mlp
                 // yet.
                 for (int i = files.Count - 1; i >= 0; i--)
                 {
-                    // The listing uses '/' as separator. Converting to '\' lets entries compare
-                    // with local paths, and a trailing '\' then marks a directory entry.
-                    files[i] = files[i].Replace('/', '\\');
-                    if (files[i].EndsWith("\\"))
+                    // The listing uses '/' as separator. Converting to the local separator lets
+                    // entries compare with local paths, and a trailing separator then marks a
+                    // directory entry.
+                    files[i] = files[i].Replace('/', Path.DirectorySeparatorChar);
+                    if (files[i].EndsWith(Path.DirectorySeparatorChar))
                     {
                         // Takes care of directory entries (we only map files)
                         files.RemoveAt(i);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Xml;
 using Xunit;
 
 namespace Microsoft.Ixronor.Mlp
@@ -92,6 +93,76 @@ namespace Microsoft.Ixronor.Mlp
             Assert.False(this.plugin.AllowMultithread(this.project, CommandId, this.configInfo));
         }
 
+        [Fact]
+        public void FullValidationPassesMatchingTreeAndExtracts()
+        {
+            this.WriteSource("a.txt", "sub/b.txt");
+            this.WriteZip("a.txt", "sub/", "sub/b.txt");
+            this.parameters["PerformZipValidation"] = "true";
+
+            Assert.Equal(LbaStatus.Success, this.Execute());
+            Assert.True(File.Exists(this.TargetPath("sub/b.txt")));
+        }
+
+        [Fact]
+        public void FullValidationNamesExtraAndMissingFilesAndExtractsNothing()
+        {
+            this.WriteSource("a.txt", "sub/b.txt");
+            this.WriteZip("a.txt", "sub/c.txt");
+            this.parameters["PerformZipValidation"] = "true";
+
+            Assert.Equal(LbaStatus.Error, this.Execute());
+            Assert.Contains("Error: Extra File found: \"sub/c.txt\"", this.logger.LogContent);
+            Assert.Contains("Error: Missing File found: \"sub/b.txt\"", this.logger.LogContent);
+            Assert.False(File.Exists(this.TargetPath("a.txt")));
+        }
+
+        [Fact]
+        public void SubsetValidationOnlyWarnsOfMissingSourceFile()
+        {
+            this.WriteSource("a.txt", "sub/b.txt");
+            this.WriteZip("sub/b.txt");
+            this.parameters["PerformZipValidation"] = "true";
+            this.parameters["ZipValidationMode"] = "Subset";
+
+            Assert.Equal(LbaStatus.Success, this.Execute());
+            Assert.Contains("Warning: Missing File found: \"a.txt\"", this.logger.LogContent);
+        }
+
+        [Fact]
+        public void ExtensionExceptionsLeaveSourceFilesOutOfValidation()
+        {
+            this.WriteSource("a.txt", "sub/a.pdb");
+            this.WriteZip("a.txt");
+            this.parameters["PerformZipValidation"] = "true";
+            this.SetProperties("<extension value=\".pdb\"/>");
+
+            Assert.Equal(LbaStatus.Success, this.Execute());
+        }
+
+        [Theory]
+        [InlineData("Empty zip file detected")]
+        [InlineData("Zip.source folder does not exist")]
+        [InlineData("Invalid format of SourceFileExtensionExceptions")]
+        public void ValidationErrorPathsEndInError(string error)
+        {
+            this.WriteSource("a.txt");
+            this.WriteZip(error.StartsWith("Empty") ? new string[0] : new[] { "a.txt" });
+            this.parameters["PerformZipValidation"] = "true";
+            if (error.StartsWith("Zip.source"))
+            {
+                this.project.SubFolders.Clear();
+            }
+
+            if (error.StartsWith("Invalid"))
+            {
+                this.SetProperties("<other value=\".pdb\"/>");
+            }
+
+            Assert.Equal(LbaStatus.Error, this.Execute());
+            Assert.Contains(error, this.logger.LogContent);
+        }
+
         private LbaProject MakeProject(LbaProjectTypes type)
         {
             LbaProject made = new LbaProject("proj", Path.Combine(this.folder, "proj"), this.root, type);
@@ -107,7 +178,7 @@ namespace Microsoft.Ixronor.Mlp
         }
 
         /// <summary>
-        /// Writes the project's zip, each entry holding its own name.
+        /// Writes the project's zip, each file entry holding its own name.
         /// </summary>
         private void WriteZip(params string[] names)
         {
@@ -115,12 +186,33 @@ namespace Microsoft.Ixronor.Mlp
             {
                 foreach (string name in names)
                 {
-                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    ZipArchiveEntry entry = zip.CreateEntry(name);
+                    if (!name.EndsWith("/"))
                     {
-                        writer.Write(name);
+                        using (StreamWriter writer = new StreamWriter(entry.Open()))
+                        {
+                            writer.Write(name);
+                        }
                     }
                 }
             }
+        }
+
+        private void WriteSource(params string[] names)
+        {
+            foreach (string name in names)
+            {
+                string path = Path.Combine(this.folder, "source", name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, name);
+            }
+        }
+
+        private void SetProperties(string extensions)
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml("<properties><SourceFileExtensionExceptions>" + extensions + "</SourceFileExtensionExceptions></properties>");
+            this.project.PluginProperties = document.DocumentElement;
         }
 
         private LbaStatus Execute()
