@@ -26,15 +26,16 @@ namespace Microsoft.Ixronor.Mlp
             project.ParameterLists.Add(CommandId, parameterList);
             for (int i = 4; i < args.Length; i++)
             {
+                int split = args[i].IndexOf('=');
                 if (args[i] == "--properties" && i + 1 < args.Length)
                 {
                     XmlDocument document = new XmlDocument();
                     document.Load(args[++i]);
                     project.PluginProperties = document.DocumentElement;
                 }
-                else if (args[i].Contains('='))
+                else if (split >= 0)
                 {
-                    parameterList[args[i].Substring(0, args[i].IndexOf('='))] = args[i].Substring(args[i].IndexOf('=') + 1);
+                    parameterList[args[i].Substring(0, split)] = args[i].Substring(split + 1);
                 }
                 else
                 {
