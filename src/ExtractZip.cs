@@ -303,20 +303,20 @@ namespace Microsoft.Ixronor.Mlp
 
                 // 4. Compare
                 //
-                int file1Index = 0;
-                int file2Index = 0;
+                int fileIndex = 0;
+                int sourceIndex = 0;
                 // Walk both sorted lists together as a merge. Each step either matches a pair or
                 // advances the side holding the smaller name. Once one list is used up, every
                 // remaining entry on the other side counts as unmatched.
-                while (file1Index < files.Count || file2Index < sources.Count)
+                while (fileIndex < files.Count || sourceIndex < sources.Count)
                 {
                     int compareResult = 0;
                     // Compare
-                    if (file1Index >= files.Count)
+                    if (fileIndex >= files.Count)
                     {
                         compareResult = 1;
                     }
-                    else if (file2Index >= sources.Count)
+                    else if (sourceIndex >= sources.Count)
                     {
                         compareResult = -1;
                     }
@@ -326,21 +326,21 @@ namespace Microsoft.Ixronor.Mlp
                         // paths. For example, with sourceFolder "C:\src" (length 6),
                         // "C:\src\a\b.txt" becomes "a\b.txt". Every entry in sources is assumed to
                         // begin with sourceFolder.
-                        compareResult = string.Compare(files[file1Index].ToString(), sources[file2Index].ToString().Remove(0, sourceFolder.Length + 1), true);
+                        compareResult = string.Compare(files[fileIndex].ToString(), sources[sourceIndex].ToString().Remove(0, sourceFolder.Length + 1), true);
                     }
 
                     // A negative result means the zip holds a name that has no source file. In
                     // every mode this is an error.
                     if (compareResult < 0)
                     {
-                        string tempFileInZip = files[file1Index].ToString();
+                        string tempFileInZip = files[fileIndex].ToString();
                         logger.WriteError(string.Format("Error: Extra File found: \"{0}\"", tempFileInZip));
                         errorCount++;
-                        file1Index++;
+                        fileIndex++;
                     }
                     else if (compareResult > 0)
                     {
-                        string tempFileInSourceFolder = sources[file2Index].ToString();
+                        string tempFileInSourceFolder = sources[sourceIndex].ToString();
                         string tempFileInSourceFolderTrunc = tempFileInSourceFolder.Remove(0, sourceFolder.Length + 1);
                         // In Subset mode, source files absent from the zip are only warned about,
                         // so the zip may hold fewer files than the source folder. Full reports
@@ -355,13 +355,13 @@ namespace Microsoft.Ixronor.Mlp
                             logger.WriteLine(string.Format("Warning: Missing File found: \"{0}\"", tempFileInSourceFolderTrunc));
                         }
 
-                        file2Index++;
+                        sourceIndex++;
                     }
                     else
                     {
                         // There is a match
-                        file1Index++;
-                        file2Index++;
+                        fileIndex++;
+                        sourceIndex++;
                     }
                 }
             }
