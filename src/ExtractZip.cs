@@ -267,15 +267,15 @@ namespace Microsoft.Ixronor.Mlp
                 // 3. Get a list of files from the zip file
                 //
                 // 3.1. List the files by unzip
-                LbaLogger fileLogger2 = new LbaLogger(false);
-                ExeHelper exeHelper2 = new ExeHelper(this.unzip32Path, fileLogger2);
+                LbaLogger listingLogger = new LbaLogger(false);
+                ExeHelper listingExeHelper = new ExeHelper(this.unzip32Path, listingLogger);
                 // -Z -1 lists bare entry names one per line. They are captured in a separate
                 // logger so they do not reach the build log. The exit status is not checked; the
                 // captured text is all that is used.
-                exeHelper2.RunExeForStatus(string.Format("-Z -1 \"{0}\"", zipFile), sourceFolder, false);
+                listingExeHelper.RunExeForStatus(string.Format("-Z -1 \"{0}\"", zipFile), sourceFolder, false);
 
                 // 3.2 Format them
-                string[] fileStrings = fileLogger2.LogContent.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] fileStrings = listingLogger.LogContent.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 List<string> files = new List<string>(fileStrings);
                 // Iterate backwards so RemoveAt does not shift entries that have not been visited
                 // yet.
