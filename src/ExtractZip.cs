@@ -326,33 +326,31 @@ namespace Microsoft.Ixronor.Mlp
                         // paths. For example, with sourceFolder "C:\src" (length 6),
                         // "C:\src\a\b.txt" becomes "a\b.txt". Every entry in sources is assumed to
                         // begin with sourceFolder.
-                        compareResult = string.Compare(files[fileIndex].ToString(), sources[sourceIndex].ToString().Remove(0, sourceFolder.Length + 1), true);
+                        compareResult = string.Compare(files[fileIndex], sources[sourceIndex].Remove(0, sourceFolder.Length + 1), true);
                     }
 
                     // A negative result means the zip holds a name that has no source file. In
                     // every mode this is an error.
                     if (compareResult < 0)
                     {
-                        string tempFileInZip = files[fileIndex].ToString();
-                        logger.WriteError(string.Format("Error: Extra File found: \"{0}\"", tempFileInZip));
+                        logger.WriteError(string.Format("Error: Extra File found: \"{0}\"", files[fileIndex]));
                         errorCount++;
                         fileIndex++;
                     }
                     else if (compareResult > 0)
                     {
-                        string tempFileInSourceFolder = sources[sourceIndex].ToString();
-                        string tempFileInSourceFolderTrunc = tempFileInSourceFolder.Remove(0, sourceFolder.Length + 1);
+                        string missingFile = sources[sourceIndex].Remove(0, sourceFolder.Length + 1);
                         // In Subset mode, source files absent from the zip are only warned about,
                         // so the zip may hold fewer files than the source folder. Full reports
                         // them as errors.
                         if (validateMode != ZipValidationMode.Subset)
                         {
-                            logger.WriteError(string.Format("Error: Missing File found: \"{0}\"", tempFileInSourceFolderTrunc));
+                            logger.WriteError(string.Format("Error: Missing File found: \"{0}\"", missingFile));
                             errorCount++;
                         }
                         else
                         {
-                            logger.WriteLine(string.Format("Warning: Missing File found: \"{0}\"", tempFileInSourceFolderTrunc));
+                            logger.WriteLine(string.Format("Warning: Missing File found: \"{0}\"", missingFile));
                         }
 
                         sourceIndex++;
